@@ -24,6 +24,9 @@ static class Program
     const string NODE_SURUM = "26.12.1";
     const string SHA_X64 = "b3efd5c70cba3308ed46e7e699a9b8aac075bbc6b027fcb39c84c31acc25e2b4";
     const string SHA_ARM64 = "34567581ee63967b37afb6b7a0cc63a2d550a43d5d838adb75982d7e356f2e2c";
+    // İndirme adresi: MASA_PANELI_NODE_ADRES=<adres> verilirse Node.js oradan indirilir.
+    static readonly string NODE_ADRES =
+        Environment.GetEnvironmentVariable("MASA_PANELI_NODE_ADRES") ?? "https://nodejs.org/dist/";
 
     // Deneme modu: MASA_PANELI_DENEME=<klasör> verilirse kurulum bu klasöre yapılır;
     // kaldırma anahtarı ve kısayollar ayrı adlarla oluşturulur.
@@ -138,7 +141,7 @@ static class Program
                   .ToUpperInvariant();
         bool arm = pa == "ARM64";
         string ad = "node-v" + NODE_SURUM + "-win-" + (arm ? "arm64" : "x64");
-        string url = "https://nodejs.org/dist/v" + NODE_SURUM + "/" + ad + ".zip";
+        string url = NODE_ADRES + "v" + NODE_SURUM + "/" + ad + ".zip";
         string beklenen = arm ? SHA_ARM64 : SHA_X64;
 
         string zip = Path.Combine(Path.GetTempPath(),
@@ -229,8 +232,7 @@ static class Program
     // Başlat menüsü kısayolu: "Masa Paneli'ne telefon eşleştir".
     static void Kisayol(string yol, string hedef, string arguman, string aciklama)
     {
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic kabuk = Activator.CreateInstance(t);
+        dynamic kabuk = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic kisayol = kabuk.CreateShortcut(yol);
         kisayol.TargetPath = hedef;
         kisayol.Arguments = arguman;

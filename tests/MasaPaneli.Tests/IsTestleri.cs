@@ -13,6 +13,7 @@ public class IsTestleri : IDisposable
 {
     const string ANAHTAR = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MasaPaneliDeneme";
     static readonly string KOK = KokuBul(AppDomain.CurrentDomain.BaseDirectory);
+    static readonly string KURUCU = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasaPaneli.exe");
     static string KokuBul(string d) => Directory.Exists(Path.Combine(d, "stubs")) ? d : KokuBul(Path.GetDirectoryName(d));
 
     readonly string klasor = Path.Combine(Path.GetTempPath(), "masapaneli-test-" + Guid.NewGuid().ToString("N"));
@@ -33,7 +34,7 @@ public class IsTestleri : IDisposable
         }
     }
 
-    int Kur() => Calistir(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasaPaneli.exe"));
+    int Kur() => Calistir(KURUCU);
     int Kaldir() => Calistir(Path.Combine(klasor, "MasaPaneli.exe"), "--kaldir");
 
     // node.exe yerine bu makinenin Node.js'i (kopya: YardimciyiDurdur dosya yolunu karşılaştırır).
@@ -114,7 +115,7 @@ public class IsTestleri : IDisposable
     [Fact]
     public void Arka_KuruluDegilseSessizCikar_KuruluysaYardimciyiBaslatir()
     {
-        Assert.Equal(0, Calistir(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasaPaneli.exe"), "--arka"));
+        Assert.Equal(0, Calistir(KURUCU, "--arka"));
         Assert.False(Directory.Exists(klasor));
         Assert.False(YardimciCalisiyor());
 
@@ -122,7 +123,7 @@ public class IsTestleri : IDisposable
         NodeKoy();
         Directory.CreateDirectory(Path.Combine(klasor, "yardimci"));
         File.Copy(Path.Combine(KOK, "src", "yardimci", "server.js"), Path.Combine(klasor, "yardimci", "server.js"));
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MasaPaneli.exe"), Path.Combine(klasor, "MasaPaneli.exe"));
+        File.Copy(KURUCU, Path.Combine(klasor, "MasaPaneli.exe"));
         try
         {
             Assert.Equal(0, Calistir(Path.Combine(klasor, "MasaPaneli.exe"), "--arka"));

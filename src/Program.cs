@@ -314,14 +314,14 @@ static class Program
         // Passing false means no exception is thrown when the key is already gone.
         try { Registry.CurrentUser.DeleteSubKeyTree(ANAHTAR, false); } catch { }
 
-        // Bu exe çalışırken kendini silemez; ~2 sn bekleyip klasörü silen
-        // küçük bir cmd başlatılır.
+        if (DENEME == null)
+            MessageBox.Show("Masa Paneli kaldırıldı.", AD, MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+        // Bu exe çalışırken kendini silemez; en son, çıkmadan hemen önce ~2 sn bekleyip klasörü
+        // silen küçük bir cmd başlatılır.
         Process.Start(new ProcessStartInfo("cmd.exe",
             "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + APP + "\"")
         { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() });
-
-        if (DENEME == null)
-            MessageBox.Show("Masa Paneli kaldırıldı.", AD, MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
 }
